@@ -1,0 +1,184 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.IO;
+
+namespace Ixledor.GenerateLogs
+{
+    /**
+     * This class/file create a log, listing the network drivers, that Windows uses.
+    */
+    class NetDriverLogGen
+    {
+        // Struct to hold info about the driver
+        [StructLayout(LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        public struct INFCONTEXT
+        {      
+            IntPtr Inf;
+            IntPtr CurrentInf;
+            uint Section;
+            uint Line;
+        }
+
+        const int INF_STYLE_OLDNT = 0x00000001;
+        const int INF_STYLE_WIN4 = 0x00000002;
+        const long INVALID_HANDLE_VALUE = -1;
+
+        // Windows imports to parse the driver info files
+        [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool SetupFindFirstLine(IntPtr InfHandle,
+            [MarshalAs(UnmanagedType.LPTStr)] string Section, [MarshalAs(UnmanagedType.LPTStr)] string Key,
+            ref INFCONTEXT Context);
+        [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern IntPtr SetupOpenInfFile(
+            [MarshalAs(UnmanagedType.LPTStr)] string FileName,
+            [MarshalAs(UnmanagedType.LPTStr)] string InfClass,
+            int InfStyle,
+            out UInt32 ErrorLine
+            );
+        [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern bool SetupGetStringField(ref INFCONTEXT Context, int FieldIndex,
+            [MarshalAs(UnmanagedType.LPTStr)] string ReturnBuffer, int ReturnBufferSize, out int RequiredSize);
+
+        [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern void SetupCloseInfFile(IntPtr InfHandle);
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern uint GetWindowsDirectory(System.Text.StringBuilder lpBuffer, uint uSize);
+
+        // Need the inf directory, that contain these files
+        public void FindNetDriver(string directory)
+        {
+            System.Text.StringBuilder rBuffer = new System.Text.StringBuilder(256);
+
+            // If the call fails, rBuffer stays empty and the search path becomes "\inf" under the
+            // current drive.
+            if (GetWindowsDirectory(rBuffer, 256) == 0)
+            {
+                Console.WriteLine("Cannot find windows directory");
+            }
+
+            //filePath is the location of inf directory
+            string filePath = rBuffer.ToString() + @"\inf";
+
+            // Only OEM*.inf files are listed, which are the third-party driver packages copied
+            // into the Windows inf directory.
+            string[] fileNames = Directory.GetFiles(filePath, "OEM*.inf");
+            UInt32 ErrLine = 0;
+            TextWriter tw = new StreamWriter(directory + "\\NetDriverLog.txt");
+
+            string provider = "";
+
+            // Go thorugh each driver
+            foreach (string fileName in fileNames)
+            {
+                System.IntPtr hinf;
+
+                hinf = SetupOpenInfFile(fileName, null, INF_STYLE_WIN4, out ErrLine);
+
+                System.Int32 LastError = Marshal.GetLastWin32Error();
+
+                // SetupOpenInfFile returns -1 rather than zero on failure, so the handle is
+                // compared as a 64-bit value against that constant.
+                if (hinf.ToInt64() != INVALID_HANDLE_VALUE)
+                {
+                    INFCONTEXT infContext = new INFCONTEXT();
+
+                    // A braced GUID string is 38 characters plus a terminating null, giving 39.
+                    const int NETGUID_REQUIRED_SIZE = 39;
+
+                    if (SetupFindFirstLine(hinf, "Version",
+                        "Class", ref infContext))
+                    {
+                        Console.WriteLine("Class:");
+
+                        string sGuidBuff = "";
+
+                        // The buffer is 39 * 8 = 312 spaces, so SetupGetStringField has room to
+                        // write the Class value into it.
+                        sGuidBuff = sGuidBuff.PadLeft(NETGUID_REQUIRED_SIZE * 8, ' ');
+
+                        int nSize = sGuidBuff.Length;
+
+                        SetupGetStringField(ref infContext, 1, sGuidBuff,
+                            sGuidBuff.Length, out nSize);
+
+                        // RequiredSize counts the terminating null, so one is subtracted; for
+                        // "Net" it is 4, leaving "Net".
+                        sGuidBuff = sGuidBuff.Substring(0, nSize - 1);
+
+                        String s = sGuidBuff;
+
+                        // If the driver is of class type of Network, continue
+                        if (s == "Net")
+                        {
+                            Console.WriteLine(fileName);
+
+                            // Grab the Provider name (i.e., Intel, Microsoft, etc)
+                            if (SetupFindFirstLine(hinf, "Version",
+                                "Provider", ref infContext))
+                            {
+                                // provider is reused across files, so each Net driver pads the
+                                // previous provider text out to 312 characters before the next
+                                // read.
+                                provider = provider.PadLeft(NETGUID_REQUIRED_SIZE * 8, ' ');
+
+                                int providerSize = provider.Length;
+
+                                SetupGetStringField(ref infContext, 1, provider,
+                                   provider.Length, out providerSize);
+
+                                // If Provider is missing, the provider from an earlier file is
+                                // kept and logged for this one.
+                                provider = provider.Substring(0, providerSize - 1);
+                            }
+
+                            // Need to go through the inf files to find the LowerRange keyword, which specifies the type of driver we need
+                            using (StreamReader sr = new StreamReader(fileName))
+                            {
+                                try
+                                {
+                                    String line;
+
+                                    while ((line = sr.ReadLine()) != null)
+                                    {
+                                        // The INF file is scanned as plain text. Every line
+                                        // containing LowerRange is logged, wherever it appears.
+                                        int firstQ = line.IndexOf("LowerRange");
+
+                                        if (firstQ >= 0)
+                                        {
+                                            // The value is taken between the first and last double
+                                            // quote. With no quotes, firstQuote is 0 and lastQuote
+                                            // is -1, so Substring throws and the catch below ends
+                                            // reading of this file.
+                                            int firstQuote = line.IndexOf('\"') + 1;
+                                            int lastQuote = line.LastIndexOf('\"');
+
+                                            string value = line.Substring(firstQuote, lastQuote - firstQuote);
+
+                                            Console.WriteLine(value);
+                                            tw.WriteLine("Provider: " + provider + ",                     LowerDevice Type: " + value);
+                                        }
+                                    }
+                                }
+                                catch (Exception e)
+                                {
+                                    Console.WriteLine("The file could not be read:");
+                                    Console.WriteLine(e.Message);
+                                }
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    Console.WriteLine("Can't find [Manufacturer] section.");
+                }
+                // This is also reached when the open failed, so the invalid handle is passed here
+                // too.
+                SetupCloseInfFile(hinf);
+            }
+            tw.Close();
+        }
+    }
+}
