@@ -38,7 +38,7 @@ namespace Ixledor.GenerateLogs
             );
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool SetupGetStringField(ref INFCONTEXT Context, int FieldIndex,
-            [MarshalAs(UnmanagedType.LPTStr)] string ReturnBuffer, int ReturnBufferSize, out int RequiredSize);
+            [MarshalAs(UnmanagedType.LPWStr)] string ReturnBuffer, int ReturnBufferSize, out int RequiredSize);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern void SetupCloseInfFile(IntPtr InfHandle);
@@ -66,11 +66,11 @@ namespace Ixledor.GenerateLogs
             UInt32 ErrLine = 0;
             TextWriter tw = new StreamWriter(directory + "\\NetDriverLog.txt");
 
-            string provider = "";
-
             // Go thorugh each driver
             foreach (string fileName in fileNames)
             {
+                string provider = "";
+
                 System.IntPtr hinf;
 
                 hinf = SetupOpenInfFile(fileName, null, INF_STYLE_WIN4, out ErrLine);
@@ -117,9 +117,8 @@ namespace Ixledor.GenerateLogs
                             if (SetupFindFirstLine(hinf, "Version",
                                 "Provider", ref infContext))
                             {
-                                // provider is reused across files, so each Net driver pads the
-                                // previous provider text out to 312 characters before the next
-                                // read.
+                                // The buffer is padded out to 312 characters, so
+                                // SetupGetStringField has room to write the Provider into it.
                                 provider = provider.PadLeft(NETGUID_REQUIRED_SIZE * 8, ' ');
 
                                 int providerSize = provider.Length;
@@ -127,8 +126,8 @@ namespace Ixledor.GenerateLogs
                                 SetupGetStringField(ref infContext, 1, provider,
                                    provider.Length, out providerSize);
 
-                                // If Provider is missing, the provider from an earlier file is
-                                // kept and logged for this one.
+                                // If Provider is missing, this file is logged with an empty
+                                // provider.
                                 provider = provider.Substring(0, providerSize - 1);
                             }
 

@@ -13,6 +13,8 @@ using log4net;
 using BuildProps;
 using Ixledor.ServiceComms;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace Ixledor.GenerateLogs
 {
     public class Program
@@ -240,6 +242,8 @@ namespace Ixledor.GenerateLogs
         [STAThread]
         public static void Main(String[] args)
         {
+            Init();
+
             // Without an argument nothing happens. Only "generate" and "report" are recognized;
             // anything else exits silently.
             if (args.Length == 0)
@@ -537,7 +541,7 @@ namespace Ixledor.GenerateLogs
 
                             // Written from the string in memory, so the archive always has a
                             // VERSION entry at its root, even if no file could be found.
-                            zip.AddEntry("VERSION", "/", Props.FullVersionStr);
+                            zip.AddEntry("VERSION", Props.FullVersionStr);
 
                             progress_box.Invoke(new dummyDelegate(delegate()
                             {
