@@ -22,13 +22,12 @@ namespace Ixledor.GenerateLogs
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                 "root\\CIMV2", "SELECT * FROM Win32_PerfFormattedData_PerfProc_Process");
 
-                System.IO.StreamWriter file = System.IO.File.CreateText(directory + "\\WinProcessLog.txt");
-
-                ManagementObjectCollection queryCollection = searcher.Get();
-                foreach (ManagementObject m in queryCollection)
-                    file.WriteLine("ProcessName:" + m["Name"] + "  PID:" + m["IDProcess"] + "   Handles:" + m["HandleCount"] + " Threads:" + m["ThreadCount"] + " CPU%:" + m["PercentProcessorTime"]);
-                // If writing throws before this line, the file is left unclosed.
-                file.Close();
+                using (System.IO.StreamWriter file = System.IO.File.CreateText(directory + "\\WinProcessLog.txt"))
+                {
+                    ManagementObjectCollection queryCollection = searcher.Get();
+                    foreach (ManagementObject m in queryCollection)
+                        file.WriteLine("ProcessName:" + m["Name"] + "  PID:" + m["IDProcess"] + "   Handles:" + m["HandleCount"] + " Threads:" + m["ThreadCount"] + " CPU%:" + m["PercentProcessorTime"]);
+                }
             }
             catch (ManagementException e)
             {

@@ -38,7 +38,7 @@ namespace Ixledor.GenerateLogs
             );
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool SetupGetStringField(ref INFCONTEXT Context, int FieldIndex,
-            [MarshalAs(UnmanagedType.LPWStr)] string ReturnBuffer, int ReturnBufferSize, out int RequiredSize);
+            [MarshalAs(UnmanagedType.LPWStr)] StringBuilder ReturnBuffer, int ReturnBufferSize, out int RequiredSize);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern void SetupCloseInfFile(IntPtr InfHandle);
@@ -91,22 +91,18 @@ namespace Ixledor.GenerateLogs
                     {
                         Console.WriteLine("Class:");
 
-                        string sGuidBuff = "";
+                        // The buffer holds 39 * 8 = 312 characters, so SetupGetStringField has
+                        // room to write the Class value into it.
+                        StringBuilder sGuidBuff = new StringBuilder(NETGUID_REQUIRED_SIZE * 8);
 
-                        // The buffer is 39 * 8 = 312 spaces, so SetupGetStringField has room to
-                        // write the Class value into it.
-                        sGuidBuff = sGuidBuff.PadLeft(NETGUID_REQUIRED_SIZE * 8, ' ');
-
-                        int nSize = sGuidBuff.Length;
+                        int nSize = sGuidBuff.Capacity;
 
                         SetupGetStringField(ref infContext, 1, sGuidBuff,
-                            sGuidBuff.Length, out nSize);
+                            sGuidBuff.Capacity, out nSize);
 
                         // RequiredSize counts the terminating null, so one is subtracted; for
                         // "Net" it is 4, leaving "Net".
-                        sGuidBuff = sGuidBuff.Substring(0, nSize - 1);
-
-                        String s = sGuidBuff;
+                        String s = sGuidBuff.ToString(0, nSize - 1);
 
                         // If the driver is of class type of Network, continue
                         if (s == "Net")
@@ -117,18 +113,18 @@ namespace Ixledor.GenerateLogs
                             if (SetupFindFirstLine(hinf, "Version",
                                 "Provider", ref infContext))
                             {
-                                // The buffer is padded out to 312 characters, so
+                                // The buffer holds 312 characters, so
                                 // SetupGetStringField has room to write the Provider into it.
-                                provider = provider.PadLeft(NETGUID_REQUIRED_SIZE * 8, ' ');
+                                StringBuilder providerBuff = new StringBuilder(NETGUID_REQUIRED_SIZE * 8);
 
-                                int providerSize = provider.Length;
+                                int providerSize = providerBuff.Capacity;
 
-                                SetupGetStringField(ref infContext, 1, provider,
-                                   provider.Length, out providerSize);
+                                SetupGetStringField(ref infContext, 1, providerBuff,
+                                   providerBuff.Capacity, out providerSize);
 
                                 // If Provider is missing, this file is logged with an empty
                                 // provider.
-                                provider = provider.Substring(0, providerSize - 1);
+                                provider = providerBuff.ToString(0, providerSize - 1);
                             }
 
                             // Need to go through the inf files to find the LowerRange keyword, which specifies the type of driver we need
@@ -168,14 +164,12 @@ namespace Ixledor.GenerateLogs
                             }
                         }
                     }
+                    SetupCloseInfFile(hinf);
                 }
                 else
                 {
                     Console.WriteLine("Can't find [Manufacturer] section.");
                 }
-                // This is also reached when the open failed, so the invalid handle is passed here
-                // too.
-                SetupCloseInfFile(hinf);
             }
             tw.Close();
         }

@@ -165,6 +165,7 @@ namespace Ixledor.GenerateLogs
             if (ixledorKey != null)
             {
                 installDirectory = (String)ixledorKey.GetValue("");
+                ixledorKey.Close();
             }
             if (installDirectory == null || installDirectory.Length <= 0)
             {
@@ -584,10 +585,9 @@ namespace Ixledor.GenerateLogs
                 }
                 finally
                 {
-                    // The box is only hidden and disposed when mainForm is set. When started from
-                    // the command line mainForm stays null, so the box stays up until the thread
-                    // ends.
-                    if (progress_box != null && mainForm != null)
+                    // The box is hidden and disposed once Show has created its handle, which Invoke
+                    // needs.
+                    if (progress_box != null && progress_box.IsHandleCreated)
                     {
                         progress_box.Invoke(new dummyDelegate(delegate()
                         {
