@@ -75,8 +75,6 @@ namespace Ixledor.GenerateLogs
 
                 hinf = SetupOpenInfFile(fileName, null, INF_STYLE_WIN4, out ErrLine);
 
-                System.Int32 LastError = Marshal.GetLastWin32Error();
-
                 // SetupOpenInfFile returns -1 rather than zero on failure, so the handle is
                 // compared as a 64-bit value against that constant.
                 if (hinf.ToInt64() != INVALID_HANDLE_VALUE)
@@ -93,16 +91,16 @@ namespace Ixledor.GenerateLogs
 
                         // The buffer holds 39 * 8 = 312 characters, so SetupGetStringField has
                         // room to write the Class value into it.
-                        StringBuilder sGuidBuff = new StringBuilder(NETGUID_REQUIRED_SIZE * 8);
+                        StringBuilder classBuff = new StringBuilder(NETGUID_REQUIRED_SIZE * 8);
 
-                        int nSize = sGuidBuff.Capacity;
+                        int nSize = classBuff.Capacity;
 
-                        SetupGetStringField(ref infContext, 1, sGuidBuff,
-                            sGuidBuff.Capacity, out nSize);
+                        SetupGetStringField(ref infContext, 1, classBuff,
+                            classBuff.Capacity, out nSize);
 
                         // RequiredSize counts the terminating null, so one is subtracted; for
                         // "Net" it is 4, leaving "Net".
-                        String s = sGuidBuff.ToString(0, nSize - 1);
+                        String s = classBuff.ToString(0, nSize - 1);
 
                         // If the driver is of class type of Network, continue
                         if (s == "Net")
@@ -138,9 +136,9 @@ namespace Ixledor.GenerateLogs
                                     {
                                         // The INF file is scanned as plain text. Every line
                                         // containing LowerRange is logged, wherever it appears.
-                                        int firstQ = line.IndexOf("LowerRange");
+                                        int lowerRangeIndex = line.IndexOf("LowerRange");
 
-                                        if (firstQ >= 0)
+                                        if (lowerRangeIndex >= 0)
                                         {
                                             // The value is taken between the first and last double
                                             // quote. With no quotes, firstQuote is 0 and lastQuote
