@@ -76,8 +76,7 @@ namespace Ixledor.GenerateLogs
             try
             {
                 String currentUserDataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                String ourDir = currentUserDataDir + "\\Ixledor";
-                return ourDir;
+                return currentUserDataDir + "\\Ixledor";
             }
             catch (Exception ex)
             {
@@ -195,7 +194,7 @@ namespace Ixledor.GenerateLogs
                 // A dedicated thread is used so it can be set to STA before starting;
                 // SaveFileDialog needs a single-threaded apartment. Main returns right after
                 // starting it, but the process stays alive until this foreground thread ends.
-                Thread demoThread = new Thread(() => // Need separate thread to use save dialog that I would not do in constructor anyway
+                Thread saveDialogThread = new Thread(() => // Need separate thread to use save dialog that I would not do in constructor anyway
                 {
                     try
                     {
@@ -230,8 +229,8 @@ namespace Ixledor.GenerateLogs
                 });
                 // Must be called before Start; the apartment state cannot be changed once the
                 // thread is running.
-                demoThread.SetApartmentState(System.Threading.ApartmentState.STA); //Set the thread to STA
-                demoThread.Start();
+                saveDialogThread.SetApartmentState(System.Threading.ApartmentState.STA); //Set the thread to STA
+                saveDialogThread.Start();
 
             }
             catch (Exception ex)
@@ -278,7 +277,6 @@ namespace Ixledor.GenerateLogs
                     String uiLogFile_dir = getLogFileDir();
                     String tempDir = Environment.GetEnvironmentVariable("TEMP");
 
-                    String logFile_full = logFileName;
                     String installFile_full = _installDirectory + "\\install.log";
                     String uninstallFile_full = tempDir + "\\IxledorUnInstall.txt";
 
@@ -557,7 +555,7 @@ namespace Ixledor.GenerateLogs
                         // Not wrapped in its own try: if the archive cannot be written, the
                         // exception goes to the outer catch and the method returns false without
                         // deleting the working folder.
-                        zip.Save(logFile_full);
+                        zip.Save(logFileName);
                         progress_box.Invoke(new dummyDelegate(delegate()
                         {
                             progress_box.SetProgress(100);
