@@ -204,7 +204,6 @@ int SetupGetStringField(INFCONTEXT *Context, int FieldIndex, uint16_t *ReturnBuf
 void SetupCloseInfFile(void *InfHandle)
 {
     InfFile *inf = InfHandle;
-    if (inf == NULL || inf == INVALID_HANDLE_VALUE) return;
     for (int i = 0; i < inf->count; i++)
     {
         for (int j = 0; j < inf->sections[i].count; j++)
